@@ -6,5 +6,5 @@ public sealed record PurchaseOutcome(PurchaseStatus Status, string? Message = nu
     /// <summary>
     /// An already active licence counts as success, so buying twice is not shown as an error.
     /// </summary>
-    public bool Ok => Status is PurchaseStatus.Activated or PurchaseStatus.AlreadyActive;
+    public bool Ok => Status is PurchaseStatus.Success or PurchaseStatus.AlreadyOwned;
 }

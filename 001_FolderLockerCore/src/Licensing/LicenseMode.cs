@@ -1,0 +1,7 @@
+namespace FolderLocker.Core.Licensing;
+
+public enum LicenseMode
+{
+    Free,
+    Pro,
+}

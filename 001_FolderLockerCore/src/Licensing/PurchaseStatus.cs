@@ -1,0 +1,11 @@
+namespace FolderLocker.Core.Licensing;
+
+public enum PurchaseStatus
+{
+    Success,
+    AlreadyOwned,
+    Cancelled,
+    Unavailable,
+    Failed,
+    Pending,
+}

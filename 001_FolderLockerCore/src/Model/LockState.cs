@@ -1,0 +1,7 @@
+namespace FolderLocker.Core.Model;
+
+public enum LockState
+{
+    Locked,
+    Unlocked,
+}

@@ -1,0 +1,9 @@
+namespace FolderLocker.Core.Security;
+
+public enum IdentityStatus
+{
+    Success,
+    Cancelled,
+    Failed,
+    Unavailable,
+}
