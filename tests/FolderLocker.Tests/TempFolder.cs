@@ -22,8 +22,12 @@ public abstract class TempFolder : IDisposable
 
     protected TempFolder() => Directory.CreateDirectory(Root);
 
-    /// <summary>Returns the stub's path; the vault holds one file, note.txt.</summary>
-    protected string MakeLockedLeftover(string name, string recoveryCode, LockMode mode = LockMode.Normal)
+    /// <summary>
+    /// Returns the stub's path; the vault, under <paramref name="vaultRoot"/> or else the fallback
+    /// vault beside the stub, holds one file, note.txt.
+    /// </summary>
+    protected string MakeLockedLeftover(string name, string recoveryCode, LockMode mode = LockMode.Normal,
+        string? vaultRoot = null)
     {
         var entry = new LockEntry
         {
@@ -32,7 +36,7 @@ public abstract class TempFolder : IDisposable
             Mode = mode,
         };
         _ids.Add(entry.Id);
-        var vault = Path.Combine(Root, VaultService.FallbackVaultName, entry.Id);
+        var vault = Path.Combine(vaultRoot ?? Path.Combine(Root, VaultService.FallbackVaultName), entry.Id);
         Directory.CreateDirectory(vault);
         File.WriteAllText(Path.Combine(vault, "note.txt"), "kept");
         var stub = Path.Combine(Root, name + LockService.StubExtension);

@@ -181,8 +181,8 @@ namespace FolderLocker.Recovery
                         CredentialGateResult.WrongAccount => Rec.F("GateWrongAccountFormat",
                             string.IsNullOrEmpty(outcome.TypedAccount) ? "?" : outcome.TypedAccount,
                             WindowsCredentialGate.CurrentAccountName),
-                        CredentialGateResult.TooManyTries => Rec.T("GateTooMany"),
-                        CredentialGateResult.WrongCredential => Rec.F("GateWrongFormat", outcome.Detail ?? string.Empty),
+                        CredentialGateResult.TooManyAttempts => Rec.T("GateTooMany"),
+                        CredentialGateResult.WrongPassword => Rec.F("GateWrongFormat", outcome.Detail ?? string.Empty),
                         _ => Rec.F("GateUnavailableFormat", outcome.Detail ?? string.Empty),
                     };
                 MessageBox.Show(this, message, Rec.T("GateCaption"), MessageBoxButton.OK, MessageBoxImage.Warning);
