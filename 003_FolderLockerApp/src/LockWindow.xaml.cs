@@ -36,7 +36,7 @@ namespace FolderLocker.App
         private void UpdateQuotaHint()
         {
             var license = App.License;
-            var mode = _stealth ? LockMode.Hidden : LockMode.Self;
+            var mode = _stealth ? LockMode.Stealth : LockMode.Normal;
             if (license == null || license.IsPro)
             {
                 QuotaHint.Text = Loc.T("LockQuotaHintPro");
@@ -89,7 +89,7 @@ namespace FolderLocker.App
 
             // A blank hint is stored as null rather than as whitespace.
             string? hint = string.IsNullOrWhiteSpace(HintBox.Text) ? null : HintBox.Text.Trim();
-            var mode = _stealth ? LockMode.Hidden : LockMode.Self;
+            var mode = _stealth ? LockMode.Stealth : LockMode.Normal;
 
             // Free tier: a small number of locked folders. Past that, this is the moment we
             // explain it — as the thing someone is reaching for, not as a wall at the door.
@@ -158,7 +158,7 @@ namespace FolderLocker.App
             LockAllowance allowance = license.CheckLock(mode, App.Service.LockedEntries);
             if (allowance.Allowed) return true;
 
-            var upgrade = new UpgradeWindow(mode == LockMode.Hidden) { Owner = this };
+            var upgrade = new UpgradeWindow(mode == LockMode.Stealth) { Owner = this };
             // A true dialog result is read as having upgraded, so the lock goes ahead in the same
             // click.
             return upgrade.ShowDialog() == true;  // false = closed/cancelled → don't lock

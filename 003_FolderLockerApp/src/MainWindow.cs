@@ -91,8 +91,8 @@ public partial class MainWindow : Window
         FitWindowToContent();
 
         LanguageBox.ItemsSource = LocalizationManager.Available;
-        LanguageBox.DisplayMemberPath = nameof(LanguageOption.DisplayName);
-        LanguageBox.SelectedValuePath = nameof(LanguageOption.Code);
+        LanguageBox.DisplayMemberPath = nameof(LanguageInfo.DisplayName);
+        LanguageBox.SelectedValuePath = nameof(LanguageInfo.Code);
         LanguageBox.SelectedValue = LocalizationManager.CurrentCode;
         // If the current language code is not in the available list, English is selected.
         if (LanguageBox.SelectedIndex < 0) LanguageBox.SelectedValue = "en";
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
 
         switch (outcome.Status)
         {
-            case IdentityStatus.Passed:
+            case IdentityStatus.Success:
                 GateOverlay.Visibility = Visibility.Collapsed;
                 return GateResult.Passed;
             case IdentityStatus.Unavailable:
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
                 GateOverlay.Visibility = Visibility.Collapsed;
                 return GateResult.Passed;
             // The overlay stays visible here. The caller shuts the application down.
-            case IdentityStatus.UserCancelled:
+            case IdentityStatus.Cancelled:
                 return GateResult.Cancelled;
             // Any other status keeps the user on the overlay, where the only choices are Retry or
             // Close.
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                     return Loc.Format("GateWrongAccountFormat",
                         string.IsNullOrEmpty(outcome.TypedAccount) ? "?" : outcome.TypedAccount!,
                         WindowsCredentialGate.CurrentAccountName);
-                case CredentialGateResult.LockedOut:
+                case CredentialGateResult.TooManyAttempts:
                     return Loc.T("GateTooMany");
                 case CredentialGateResult.WrongPassword:
                     return Loc.Format("GateWrongFormat", outcome.Detail ?? string.Empty);
@@ -533,9 +533,9 @@ public partial class MainWindow : Window
             // through.
             switch (outcome.Status)
             {
-                case IdentityStatus.Passed:
+                case IdentityStatus.Success:
                     return true;
-                case IdentityStatus.UserCancelled:
+                case IdentityStatus.Cancelled:
                     return false;
                 case IdentityStatus.Unavailable:
                     MessageBox.Show(Loc.Format("GateUnavailableFormat", outcome.Detail ?? string.Empty), Loc.T("GateCaption"),

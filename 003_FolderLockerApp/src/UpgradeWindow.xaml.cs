@@ -60,7 +60,7 @@ public partial class UpgradeWindow : Window
             var outcome = await App.License.PurchaseAsync();
             switch (outcome.Status)
             {
-                case PurchaseStatus.Succeeded:
+                case PurchaseStatus.Success:
                 // AlreadyOwned counts as success, so a repeat buyer is let through instead of
                 // being shown an error.
                 case PurchaseStatus.AlreadyOwned:
@@ -72,7 +72,7 @@ public partial class UpgradeWindow : Window
                     // message behind.
                     ShowStatus(null);
                     break;
-                case PurchaseStatus.StoreUnavailable:
+                case PurchaseStatus.Unavailable:
                     ShowStatus(Loc.T("UpStoreUnavailable"));
                     ShowStoreLink();
                     break;
@@ -113,6 +113,18 @@ public partial class UpgradeWindow : Window
         {
             SetBusy(false);
         }
+    }
+
+    /// <summary>
+    /// Buying in-app needs the Store; the price, when the licence can tell it, goes on the Buy
+    /// button.
+    /// </summary>
+    private async System.Threading.Tasks.Task PrepareAsync()
+    {
+        if (App.License is null) return;
+        _storeUsable = App.License.CanPurchaseInApp;
+        var price = await App.License.GetPriceTextAsync();
+        if (!string.IsNullOrWhiteSpace(price)) BuyButton.Content = Loc.Format("UpBuyFormat", price);
     }
 
     private void Later_Click(object sender, RoutedEventArgs e) => CloseWithResult(false);

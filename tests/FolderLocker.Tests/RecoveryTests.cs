@@ -1,9 +1,11 @@
+extern alias Recovery;
+
 using System;
 using System.IO;
 using System.Threading;
 using FolderLocker.Core;
 using FolderLocker.Core.Model;
-using FolderLocker.Recovery;
+using Recovery::FolderLocker.Recovery;
 using Xunit;
 
 namespace FolderLocker.Tests;

@@ -50,7 +50,7 @@ public sealed class PortableLicenseProvider : ILicenseProvider
         StartupTrace.Log("license validate",
             $"http={result.HttpStatus} status={result.Status}");
 
-        // Only an explicit active response keeps Full. Anything else clears the
+        // Only an explicit active response keeps Pro. Anything else clears the
         // local record and reports Free.
         if (!string.Equals(result.Status, "active", StringComparison.OrdinalIgnoreCase))
         {
@@ -61,7 +61,7 @@ public sealed class PortableLicenseProvider : ILicenseProvider
             return LicenseMode.Free;
         }
 
-        return LicenseMode.Full;
+        return LicenseMode.Pro;
     }
 
     public Task<PurchaseOutcome> PurchaseAsync(CancellationToken cancellationToken = default) =>
