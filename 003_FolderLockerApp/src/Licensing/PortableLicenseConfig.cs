@@ -5,7 +5,9 @@ namespace FolderLocker.App.Licensing;
 /// </summary>
 public static class PortableLicenseConfig
 {
-    public const string WorkerBase = "https://license.folderlocker.example/";
+    /// <summary>FOLDERLOCKER_LICENSE_URL (ending in "/") points the client at another service.</summary>
+    public static readonly string WorkerBase =
+        System.Environment.GetEnvironmentVariable("FOLDERLOCKER_LICENSE_URL") ?? "https://license.folderlocker.example/";
 
     public static string PaymentUrl => "https://www.creem.io/payment/PRODUCT_ID_PLACEHOLDER";
 
