@@ -73,13 +73,17 @@ public partial class App : Application
         };
         // A window opened from the menu is the only one, so closing it ends the program.
         if (window == null) Shutdown();
-        else window.Show();
+        else
+        {
+            TrackMainWindow(window);
+            window.Show();
+        }
     }
 
     /// <summary>The unlock window for a stub's folder, or null after saying the stub names none.</summary>
     private static Window? OpenStub(string stubPath)
     {
-        var entry = Service.ResolveFromStub(stubPath) ?? Service.TryRecoverFromStub(stubPath);
+        var entry = Service.TryRecoverFromStub(stubPath);
         if (entry != null) return new UnlockWindow(entry);
         MessageBox.Show(Loc.Format("MsgStubUnknownFormat", stubPath), Loc.T("ErrorTitle"),
             MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private string BuildGateFailureText(IdentityOutcome outcome)
+    internal static string BuildGateFailureText(IdentityOutcome outcome)
     {
         // Without a credential result, the generic "unavailable" text is used, together with any
         // detail.
@@ -396,6 +396,12 @@ public partial class MainWindow : Window
     }
 
     private void Upgrade_Click(object sender, RoutedEventArgs e) => ShowUpgrade();
+
+    /// <summary>The portable edition's licence view, where a key is also deactivated.</summary>
+    private void PlanBadge_Click(object sender, MouseButtonEventArgs e)
+    {
+        if (!ShellIntegration.IsPackaged) new ActivationWindow { Owner = this }.ShowDialog();
+    }
 
     /// <summary>弹出套餐升级窗口。</summary>
     internal void ShowUpgrade()

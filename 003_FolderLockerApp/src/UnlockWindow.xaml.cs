@@ -67,9 +67,8 @@ namespace FolderLocker.App
             }
             else if (outcome.Status != IdentityStatus.Cancelled)
             {
-                MessageBox.Show(this, Loc.Format(outcome.Status == IdentityStatus.Unavailable
-                        ? "GateUnavailableFormat" : "GateWrongFormat", outcome.Detail ?? string.Empty),
-                    Loc.T("GateCaption"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, MainWindow.BuildGateFailureText(outcome), Loc.T("GateCaption"),
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

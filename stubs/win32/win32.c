@@ -164,6 +164,31 @@ int SetFileSecurityW(const uint16_t *path, uint32_t info, void *descriptor)
     return ok;
 }
 
+/* Keeps nothing either: only checks that the path is there; the result is the error code. */
+uint32_t SetNamedSecurityInfoW(const uint16_t *path, uint32_t type, uint32_t info, void *owner,
+    void *group, void *dacl, void *sacl)
+{
+    char *p = utf8(path);
+    uint32_t code = !p ? ERROR_INVALID_PARAMETER : exists(p) ? 0 : (uint32_t)missing_code(p);
+    (void)type; (void)info; (void)owner; (void)group; (void)dacl; (void)sacl;
+    free(p);
+    return code;
+}
+
+/* Writes the header of an ACL with no entries: revision, size, entry count 0. */
+int InitializeAcl(uint8_t *acl, uint32_t length, uint32_t revision)
+{
+    if (length < 8 || (revision != 2 && revision != 4)) {
+        errno = ERROR_INVALID_PARAMETER;
+        return 0;
+    }
+    memset(acl, 0, 8);
+    acl[0] = (uint8_t)revision;
+    acl[2] = (uint8_t)length;
+    acl[3] = (uint8_t)(length >> 8);
+    return 1;
+}
+
 /* No Windows accounts here: every logon is refused. */
 int LogonUserW(const uint16_t *user, const uint16_t *domain, const uint16_t *password,
     uint32_t type, uint32_t provider, intptr_t *token)

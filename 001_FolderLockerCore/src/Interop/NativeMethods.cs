@@ -12,6 +12,8 @@ internal static class NativeMethods
     public const uint DACL_SECURITY_INFORMATION = 0x4;
     public const uint SE_FILE_OBJECT = 1;
     public const uint SDDL_REVISION_1 = 1;
+    public const uint UNPROTECTED_DACL_SECURITY_INFORMATION = 0x20000000;
+    public const uint ACL_REVISION = 2;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct DATA_BLOB
@@ -55,6 +57,13 @@ internal static class NativeMethods
 
     [DllImport("advapi32.dll", EntryPoint = "SetFileSecurityW", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool SetFileSecurity(string fileName, uint securityInfo, IntPtr securityDescriptor);
+
+    [DllImport("advapi32.dll", EntryPoint = "SetNamedSecurityInfoW", CharSet = CharSet.Unicode)]
+    public static extern uint SetNamedSecurityInfo(string objectName, uint objectType, uint securityInfo,
+        IntPtr owner, IntPtr group, byte[] dacl, IntPtr sacl);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    public static extern bool InitializeAcl(byte[] acl, int aclLength, uint aclRevision);
 
     [DllImport("advapi32.dll", EntryPoint = "LogonUserW", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool LogonUser(string userName, string? domain, string? password, uint logonType,

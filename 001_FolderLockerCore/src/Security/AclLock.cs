@@ -66,9 +66,15 @@ namespace FolderLocker.Core.Security
 
         public static void ResetToInherited(string path)
         {
-            // Empty auto-inherited DACL; only DACL information is written, so whether it takes up
-            // the parent's rules depends on how SetFileSecurity handles the descriptor.
-            ApplyRawSddl(path, "D:AI");
+            // Empty DACL written as unprotected, so the folder takes up the parent's inheritable
+            // entries and hands them on to what it holds.
+            var acl = new byte[8];
+            if (!NativeMethods.InitializeAcl(acl, acl.Length, NativeMethods.ACL_REVISION))
+                throw new FolderLockerException("ErrAclWrite", path, Marshal.GetLastWin32Error());
+            uint rc = NativeMethods.SetNamedSecurityInfo(path, NativeMethods.SE_FILE_OBJECT,
+                NativeMethods.DACL_SECURITY_INFORMATION | NativeMethods.UNPROTECTED_DACL_SECURITY_INFORMATION,
+                IntPtr.Zero, IntPtr.Zero, acl, IntPtr.Zero);
+            if (rc != 0) throw new FolderLockerException("ErrAclWrite", path, rc);
         }
 
         private static void ApplyRawSddl(string path, string sddl)
