@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal static string BuildGateFailureText(IdentityOutcome outcome)
+    private static string BuildGateFailureText(IdentityOutcome outcome)
     {
         // Without a credential result, the generic "unavailable" text is used, together with any
         // detail.
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
         }
         // The recovery code is shown only after a fresh account confirmation, not just on the
         // startup gate.
-        if (!await ConfirmWindowsAccountAsync()) return;
+        if (!await ConfirmWindowsAccountAsync(this)) return;
         var win = new RecoveryCodeWindow(row.Entry.DisplayName, code) { Owner = this };
         win.ShowDialog();
     }
@@ -527,12 +527,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>请求本机账户身份确认；取消或验证失败返回 false。</summary>
-    private async Task<bool> ConfirmWindowsAccountAsync()
+    internal static async Task<bool> ConfirmWindowsAccountAsync(Window owner)
     {
         try
         {
             var outcome = await IdentityGate.ConfirmAsync(
-                new System.Windows.Interop.WindowInteropHelper(this).Handle,
+                new System.Windows.Interop.WindowInteropHelper(owner).Handle,
                 Loc.Format("GateMessageFormat", Environment.UserName),
                 Loc.T("GateCaption"));
             // Unlike the startup gate, Unavailable here refuses access instead of letting the user

@@ -3,7 +3,6 @@ using System.Windows;
 using FolderLocker.App.Localization;
 using FolderLocker.Core;
 using FolderLocker.Core.Model;
-using FolderLocker.Core.Security;
 
 namespace FolderLocker.App
 {
@@ -48,28 +47,7 @@ namespace FolderLocker.App
 
         private async void Windows_Click(object sender, RoutedEventArgs e)
         {
-            IdentityOutcome outcome;
-            try
-            {
-                outcome = await IdentityGate.ConfirmAsync(
-                    new System.Windows.Interop.WindowInteropHelper(this).Handle,
-                    Loc.Format("GateMessageFormat", Environment.UserName),
-                    Loc.T("GateCaption"));
-            }
-            catch (Exception ex)
-            {
-                outcome = new IdentityOutcome(IdentityStatus.Unavailable, IdentityMethod.None, ex.Message, null);
-            }
-
-            if (outcome.Status == IdentityStatus.Success)
-            {
-                Unlock();
-            }
-            else if (outcome.Status != IdentityStatus.Cancelled)
-            {
-                MessageBox.Show(this, MainWindow.BuildGateFailureText(outcome), Loc.T("GateCaption"),
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
+            if (await MainWindow.ConfirmWindowsAccountAsync(this)) Unlock();
         }
 
         /// <summary>
