@@ -110,28 +110,5 @@ public static class HelloGate
         }
     }
 
-    private static void Log(string message)
-    {
-        try
-        {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FolderLocker");
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, "hello.log");
-
-            // Keep the last roll of the log instead of growing without bound.
-            var info = new FileInfo(path);
-            // Above 128 KiB the log rolls to hello.1.log, replacing the older roll, so at most two
-            // files are ever kept.
-            if (info.Exists && info.Length > 128 * 1024)
-            {
-                try { FileEx.Move(path, Path.Combine(dir, "hello.1.log"), overwrite: true); } catch { }
-            }
-
-            File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{message}{Environment.NewLine}");
-        }
-        catch
-        {
-            // Diagnostics must never affect protection.
-        }
-    }
+    private static void Log(string message) => DiagnosticLog.Append("hello", message);
 }
