@@ -69,9 +69,6 @@ internal static class NativeMethods
     public static extern bool LogonUser(string userName, string? domain, string? password, uint logonType,
         uint logonProvider, out nint token);
 
-    [DllImport("advapi32.dll", SetLastError = true)]
-    public static extern void CredFree(IntPtr buffer);
-
     [DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool CryptProtectData(ref DATA_BLOB dataIn, string description, IntPtr entropy,
         IntPtr reserved, IntPtr promptStruct, int flags, out DATA_BLOB dataOut);

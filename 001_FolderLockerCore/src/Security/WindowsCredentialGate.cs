@@ -231,27 +231,16 @@ public static class WindowsCredentialGate
             return;
         }
 
-        // Release the buffer with CredFree; fall back to LocalFree where the
-        // export is missing.
+        // The prompt allocates the buffer with the COM task allocator, so it is released with
+        // CoTaskMemFree.
         try
         {
-            NativeMethods.CredFree(buffer);
-        }
-        catch (EntryPointNotFoundException)
-        {
-            try
-            {
-                NativeMethods.LocalFree(buffer);
-            }
-            catch
-            {
-                // Intentionally swallowed: a leaked authentication buffer is safer
-                // than crashing the auth surface while disposing of secure memory.
-            }
+            Marshal.FreeCoTaskMem(buffer);
         }
         catch
         {
-            // Intentionally swallowed for the same reason as above.
+            // Intentionally swallowed: a leaked authentication buffer is safer
+            // than crashing the auth surface while disposing of secure memory.
         }
     }
 

@@ -136,7 +136,7 @@ namespace FolderLocker.Core.Storage
             foreach (var entry in Entries)
             {
                 if (_removed.Contains(entry.Id)) continue;
-                var p = TargetPath(entry);
+                var p = _fixedPath ?? TargetPath(entry);
                 if (p == null || _unreadable.Contains(p))
                 {
                     offline.Add(entry);
@@ -166,10 +166,11 @@ namespace FolderLocker.Core.Storage
             }
 
             // Order matters: offline handling first, then pruning, and the legacy store is retired
-            // only when every entry reached a volume file.
-            SaveOffline(offline, saved);
+            // only when every entry reached a volume file. A pinned store leaves the shared offline
+            // and legacy files alone unless its own file could not take its entries.
+            if (_fixedPath == null || offline.Count > 0) SaveOffline(offline, saved);
             PruneRemovedFiles(groups);
-            if (offline.Count == 0) RetireLegacyStore();
+            if (offline.Count == 0 && _fixedPath == null) RetireLegacyStore();
             // Entries becomes what is on disk after the merge, so changes saved by other processes
             // show up here too.
             Entries = Dedupe(saved);
@@ -213,20 +214,21 @@ namespace FolderLocker.Core.Storage
         }
 
         /// <summary>
-        /// Index files that received no group this time may still hold locally removed ids; they
-        /// are rewritten without them, or deleted once empty.
+        /// Index files and the legacy file that received no group this time may still hold locally
+        /// removed ids, or stale copies of ids changed here and saved elsewhere; they are rewritten
+        /// without them, or deleted once empty.
         /// </summary>
         private void PruneRemovedFiles(Dictionary<string, List<LockEntry>> written)
         {
             foreach (var own in _paths.ToList())
             {
                 if (written.ContainsKey(own)) continue;
-                if (!StoreLocator.IsOwnFile(own)) continue;
-                if (string.Equals(own, StoreLocator.LegacyStorePath, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!StoreLocator.IsOwnFile(own) &&
+                    !string.Equals(own, StoreLocator.LegacyStorePath, StringComparison.OrdinalIgnoreCase)) continue;
                 if (string.Equals(own, StoreLocator.OfflineStorePath, StringComparison.OrdinalIgnoreCase)) continue;
 
                 var list = TryRead(own);
-                if (list == null || !list.Any(e => _removed.Contains(e.Id))) continue;
+                if (list == null || !list.Any(e => _removed.Contains(e.Id) || _dirty.Contains(e.Id))) continue;
 
                 try { WriteFileOrPrune(own, MergeGroup(new List<LockEntry>(), list)); }
                 catch { }
@@ -368,10 +370,11 @@ namespace FolderLocker.Core.Storage
                 handled.Add(m.Id);
             }
 
-            // Entries only on disk were written by another process and are kept.
+            // Entries only on disk were written by another process and are kept, unless changed here
+            // and saved to another file.
             foreach (var d in disk)
             {
-                if (!_removed.Contains(d.Id) && handled.Add(d.Id)) result.Add(d);
+                if (!_removed.Contains(d.Id) && !_dirty.Contains(d.Id) && handled.Add(d.Id)) result.Add(d);
             }
             return result;
         }
@@ -430,9 +433,7 @@ namespace FolderLocker.Core.Storage
         {
             lock (_gate)
             {
-                // Ids are matched case-sensitively here but case-insensitively elsewhere in the
-                // store.
-                int idx = Entries.FindIndex(e => e.Id == entry.Id);
+                int idx = Entries.FindIndex(e => string.Equals(e.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
                 if (idx >= 0) Entries[idx] = entry; else Entries.Add(entry);
                 _dirty.Add(entry.Id);
                 _removed.Remove(entry.Id);
@@ -443,7 +444,7 @@ namespace FolderLocker.Core.Storage
         {
             lock (_gate)
             {
-                Entries.RemoveAll(e => e.Id == entry.Id);
+                Entries.RemoveAll(e => string.Equals(e.Id, entry.Id, StringComparison.OrdinalIgnoreCase));
                 _removed.Add(entry.Id);
                 _dirty.Remove(entry.Id);
             }
