@@ -615,7 +615,8 @@ public partial class MainWindow : Window
         GateRetryButton.Content = Loc.T("GateRetry");
         GateCloseButton.Content = Loc.T("BtnClose");
         UpdatePlanUi();
-        Refresh();
+        // As on a plan change, the list stays empty until the identity gate has passed.
+        if (_gatePassed) Refresh();
         // 底部按钮区是自动换行布局，语言变了按钮宽度也会变，这里重新适配一次尺寸
         Dispatcher.BeginInvoke(new Action(FitWindowToContent), System.Windows.Threading.DispatcherPriority.Loaded);
     }
