@@ -364,7 +364,7 @@ public sealed class LockService
         if (existing != null) return existing;
 
         // 从桩路径反推原路径：去掉末尾 ".flock"
-        var rawPath = stubPath.Substring(0, stubPath.Length - LockService.StubExtension.Length);
+        var rawPath = stubPath.Substring(0, stubPath.Length - StubExtension.Length);
         var rawParent = Path.GetDirectoryName(stubPath);
         if (rawParent == null) return null;
 
@@ -439,15 +439,14 @@ public sealed class LockService
             throw new FolderLockerException("ErrReparsePoint", full);
         }
 
-        var rootOrDriveRoot = Path.GetPathRoot(full);
-        if (string.IsNullOrEmpty(rootOrDriveRoot))
+        if (string.IsNullOrEmpty(root))
         {
             return;
         }
 
         try
         {
-            var drive = new DriveInfo(rootOrDriveRoot);
+            var drive = new DriveInfo(root);
             if (drive.DriveType == DriveType.Network)
             {
                 throw new FolderLockerException("ErrNetworkShare", full);

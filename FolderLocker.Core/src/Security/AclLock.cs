@@ -55,7 +55,7 @@ namespace FolderLocker.Core.Security
                 "(A;OICI;FA;;;SY)" +
                 $"(A;;RC;;;{userSid})" +
                 $"(A;;WD;;;{userSid})" +
-                $"(D;OICI;0x{0x1017F:X};;;WD)";
+                "(D;OICI;0x1017F;;;WD)";
             ApplyRawSddl(path, sddl);
         }
 

@@ -299,7 +299,7 @@ namespace FolderLocker.Core.Storage
 
             if (!_indexRootByVolume.TryGetValue(root, out var vaultRoot))
             {
-                vaultRoot = EnsureDirectory(Path.Combine(root, "$FolderLocker"));
+                vaultRoot = EnsureDirectory(Path.Combine(root, VaultService.PrimaryVaultName));
                 _indexRootByVolume[root] = vaultRoot;
             }
             return vaultRoot == null ? null : StoreLocator.PathIn(vaultRoot);

@@ -128,7 +128,7 @@ namespace FolderLocker.Core.Storage
         {
             try
             {
-                string dir = IndexDirectory(Path.Combine(volumeRoot, "$FolderLocker"));
+                string dir = IndexDirectory(Path.Combine(volumeRoot, VaultService.PrimaryVaultName));
                 if (!Directory.Exists(dir)) return;
 
                 AddIfExists(Path.Combine(dir, FileName), found, seen);
