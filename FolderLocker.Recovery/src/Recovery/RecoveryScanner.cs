@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using FolderLocker.Core;
 using FolderLocker.Core.Model;
+using FolderLocker.Core.Storage;
 
 namespace FolderLocker.Recovery;
 
@@ -122,7 +123,7 @@ internal static class RecoveryScanner
                 token.ThrowIfCancellationRequested();
                 var name = Path.GetFileName(dir);
                 // Index folder shares the vault root and must not be counted as a vault.
-                if (name.Equals("_index", StringComparison.OrdinalIgnoreCase))
+                if (name.Equals(StoreLocator.IndexFolderName, StringComparison.OrdinalIgnoreCase))
                     continue;
                 // Vault dirs are named after a vault ID — 32 hex chars.
                 // Anything else under the vault root is noise, not an orphan.
@@ -142,7 +143,7 @@ internal static class RecoveryScanner
     /// </summary>
     private static IEnumerable<string> CandidateVaultRoots(string volumeRoot)
     {
-        yield return Path.Combine(volumeRoot, "$FolderLocker");
+        yield return Path.Combine(volumeRoot, VaultService.PrimaryVaultName);
 
         // When the preferred root lies on another volume it is scanned only when that volume is
         // chosen.
@@ -158,7 +159,7 @@ internal static class RecoveryScanner
             yield break;
 
         // Already emitted above — don't scan the same folder twice.
-        if (string.Equals(preferredFull, Path.Combine(volumeRoot, "$FolderLocker"), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(preferredFull, Path.Combine(volumeRoot, VaultService.PrimaryVaultName), StringComparison.OrdinalIgnoreCase))
             yield break;
 
         yield return preferredFull;
@@ -175,7 +176,7 @@ internal static class RecoveryScanner
 
     private static readonly string[] SkipDirectoriesAnywhere =
     {
-        "$FolderLocker", ".folderlocker-vault", "$Recycle.Bin", "System Volume Information", "$WinREAgent", "Config.Msi",
+        VaultService.PrimaryVaultName, VaultService.FallbackVaultName, "$Recycle.Bin", "System Volume Information", "$WinREAgent", "Config.Msi",
     };
 
     private static void ScanTree(LockService service, string root, ScanReport report, IProgress<ScanProgress>? progress, CancellationToken token)
@@ -216,7 +217,7 @@ internal static class RecoveryScanner
                     report.FilesScanned++;
                     sinceProgress++;
 
-                    if (file.EndsWith(".flock", StringComparison.OrdinalIgnoreCase))
+                    if (file.EndsWith(LockService.StubExtension, StringComparison.OrdinalIgnoreCase))
                     {
                         report.StubFiles++;
                         // Recovered counts only non-null results; a stub that can't be restored is

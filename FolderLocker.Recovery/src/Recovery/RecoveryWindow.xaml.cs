@@ -63,7 +63,7 @@ namespace FolderLocker.Recovery
             {
                 // CurrentCode may not match any entry in Available; in that case the box falls
                 // back to English so it never shows a blank selection.
-                LanguageBox.SelectedValue = "en";
+                LanguageBox.SelectedValue = LocalizationManager.DefaultCode;
             }
 
             // This flag is set only after the initial selection, because setting SelectedValue
