@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 #nullable disable
 
 using System.Collections.Generic;
@@ -13,6 +12,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using FolderLocker.Core;
 using FolderLocker.Core.Licensing;
+using FolderLocker.App.Licensing;
 using FolderLocker.App.Localization;
 using FolderLocker.Core.Model;
 using FolderLocker.Core.Security;
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         LanguageBox.SelectedValuePath = nameof(LanguageInfo.Code);
         LanguageBox.SelectedValue = LocalizationManager.CurrentCode;
         // If the current language code is not in the available list, English is selected.
-        if (LanguageBox.SelectedIndex < 0) LanguageBox.SelectedValue = "en";
+        if (LanguageBox.SelectedIndex < 0) LanguageBox.SelectedValue = LocalizationManager.DefaultCode;
         // This is set only after the initial selection, so the programmatic SelectedValue above
         // does not reach LocalizationManager.Switch.
         _languageReady = true;
@@ -389,10 +389,10 @@ public partial class MainWindow : Window
         }
         var stealthCount = _svc.LockedEntries.Count(e => e.Mode == LockMode.Stealth);
         var normalCount = lockedCount - stealthCount;
-        // On the free plan the format receives the total count, the normal count against a limit
-        // of 3, and the stealth count against a limit of 1.
+        // On the free plan the format receives the total count, then the normal and the stealth
+        // counts, each against its free limit.
         SubtitleText.Text = Loc.Format("PlanQuotaFreeFormat",
-            lockedCount, normalCount, 3, stealthCount, 1);
+            lockedCount, normalCount, LicenseManager.FreeNormalLimit, stealthCount, LicenseManager.FreeStealthLimit);
     }
 
     private void Upgrade_Click(object sender, RoutedEventArgs e) => ShowUpgrade();
@@ -433,14 +433,14 @@ public partial class MainWindow : Window
 
     private void UpdateHeaderArrows()
     {
-        SortArrow.SetArrow(ColName, sortArrow(key: "Name"));
-        SortArrow.SetArrow(ColKind, sortArrow(key: "Kind"));
-        SortArrow.SetArrow(ColPath, sortArrow(key: "Path"));
-        SortArrow.SetArrow(ColMode, sortArrow(key: "Mode"));
-        SortArrow.SetArrow(ColTime, sortArrow(key: "Time"));
+        SortArrow.SetArrow(ColName, ArrowFor(key: "Name"));
+        SortArrow.SetArrow(ColKind, ArrowFor(key: "Kind"));
+        SortArrow.SetArrow(ColPath, ArrowFor(key: "Path"));
+        SortArrow.SetArrow(ColMode, ArrowFor(key: "Mode"));
+        SortArrow.SetArrow(ColTime, ArrowFor(key: "Time"));
     }
 
-    private string sortArrow(string key)
+    private string ArrowFor(string key)
     {
         // An empty string clears the arrow on every column except the active one.
         if (_sortKey != key) return "";
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
             }
             // Where no folder exists at the path, a file with the ".flock" suffix next to it is
             // selected in Explorer. Failing both, the parent folder is opened. Errors are ignored.
-            var stub = path + ".flock";
+            var stub = path + LockService.StubExtension;
             if (File.Exists(stub))
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + stub + "\"") { UseShellExecute = true });

@@ -21,14 +21,13 @@ public partial class UpgradeWindow : Window
         this.ApplyLanguageFlow();
         _stealth = stealth;
 
-        // The two number arguments fill placeholders in the localized title; stealth mode passes
-        // 1, normal mode 3.
+        // The free plan's limit for the mode fills the placeholder in the localized title.
         HeaderText.Text = Loc.Format(stealth ? "UpTitleStealthFormat" : "UpTitleNormalFormat",
-            stealth ? 1 : 3);
+            stealth ? LicenseManager.FreeStealthLimit : LicenseManager.FreeNormalLimit);
         IntroText.Text = Loc.T("UpIntro");
         FreeName.Text = Loc.T("UpFreeName");
         ProName.Text = Loc.T("UpProName");
-        FreeFeatures.Text = Loc.Format("UpFreeFeaturesFormat", 3, 1);
+        FreeFeatures.Text = Loc.Format("UpFreeFeaturesFormat", LicenseManager.FreeNormalLimit, LicenseManager.FreeStealthLimit);
         ProFeatures.Text = Loc.T("UpProFeatures");
         BuyButton.Content = Loc.T("UpBuyGeneric");
         LaterButton.Content = Loc.T("UpLater");
