@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using FolderLocker.Compat;
 
 namespace FolderLocker.Core.Security;
 
