@@ -22,6 +22,7 @@ public class AppTests : IDisposable
     public AppTests()
     {
         PortableLicenseFile.Clear();
+        Directory.CreateDirectory(Data);
         File.Delete(CacheFile);
     }
 
